@@ -7,7 +7,6 @@ using DogUpdate;
 using LORMELIN.Cipher;
 using LORMELIN.Algorithms;
 using LORMELIN.Microsoft.Devices;
-using LORMELIN.Microsoft.DataBase.SQLite.Entity;
 
 namespace DogServer
 {

@@ -6,6 +6,7 @@ using LORMELIN.Algorithms;
 using LORMELIN.Attributes;
 using LORMELIN.Caches;
 using LORMELIN.Collections;
+using LORMELIN.Extension.Base;
 using LORMELIN.Helper;
 using LORMELIN.LitJson;
 using LORMELIN.Message;
@@ -122,7 +123,7 @@ namespace DogServer
                     var itemData = datas.FirstOrNew(d => d.id == id, d =>
                     {
                         d.id = id;
-                        d.endTime = Helper.GetEndTime(blackListTimeLength);
+                        d.endTime = Helper.GetEndTime((ELimitTimeLength)blackListTimeLength);
                         datas.Add(d);
                         Log.WarningFormat("{0}: {1} 加入黑名单!结束时间: {2}", NameCache.Get(GetType()), d.id, d.endTime.ToDefaultFormat());
                     });
@@ -132,7 +133,7 @@ namespace DogServer
                     itemData.lastTime = DateTime.Now;
                     // The end time restarts from now on every repeat offence rather than adding to
                     // the remaining time.
-                    itemData.endTime = Helper.GetEndTime(blackListTimeLength);
+                    itemData.endTime = Helper.GetEndTime((ELimitTimeLength)blackListTimeLength);
                 }
             }
             finally

@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using System.Windows.Forms;
 using LORMELIN.Caches;
-using LORMELIN.Client;
 using LORMELIN.ComponentModel;
 using LORMELIN.Extension.Base;
 using LORMELIN.LitJson;
-using LORMELIN.Parallels;
 using LORMELIN.PluginCommonUtils.Safety;
-using LORMELIN.Test;
 using LORMELIN.Windows.Forms;
 
 namespace DogServer

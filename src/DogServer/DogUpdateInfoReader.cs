@@ -125,7 +125,7 @@ namespace DogServer
 
                 // The embedded data file bytes are turned into a string and decoded as the final
                 // dog data.
-                return DogData.FromCiphertext(dupdi.dataFileBytes.GetString(Helper.EStringType.Default));
+                return DogData.FromCiphertext(dupdi.dataFileBytes.GetString(LORMELIN.Helper.EStringType.Default));
             }
             catch
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LORMELIN.DataBase;
 using LORMELIN.DataBase.UserSystem;
-using LORMELIN.Dialog;
 using LORMELIN.Message;
 using LORMELIN.Net;
 

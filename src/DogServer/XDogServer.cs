@@ -10,7 +10,6 @@ using LORMELIN.IO;
 using LORMELIN.Message;
 using LORMELIN.PluginCommonUtils.Safety;
 using LORMELIN.PluginDog;
-using LORMELIN.PluginMicrosoftDevices;
 using LORMELIN.Net;
 using LORMELIN.Net.Tcp;
 using LORMELIN.Microsoft.Devices;

@@ -7,6 +7,7 @@ using LORMELIN.PluginDog;
 using LORMELIN.Helper;
 using LORMELIN.PluginCommonUtils.Safety;
 using LORMELIN.LitJson;
+using LORMELIN.Cipher;
 
 namespace DogUpdate
 {

@@ -8,7 +8,7 @@ using LORMELIN.Helper;
 using LORMELIN.LitJson;
 using LORMELIN.Languages;
 using LORMELIN.ComponentModel;
-using LORMELIN.Tasks;
+using LORMELIN.Cipher;
 
 namespace LORMELIN.PluginCommonUtils.Safety
 {
