@@ -42,6 +42,7 @@ namespace LORMELIN.DataBase.UserSystem
         public virtual void Stop() => throw new NotImplementedException();
         public bool IsRunning() => throw new NotImplementedException();
         public TUser GetUser(string name) => throw new NotImplementedException();
+        // planned API (users branch): BaseDB.SelectAll<T>(), SelectFirst<T>(field, value), Insert<T>(item), Update<T>(item, keyField), Delete<T>(keyField, value)
     }
 }
 
@@ -52,6 +53,6 @@ namespace LORMELIN.Microsoft.DataBase.SQLite
         public string name => throw new NotImplementedException();
         public bool Connect(string path, Action onCreate) => throw new NotImplementedException();
         public void CreateTable<T>() => throw new NotImplementedException();
-        public void Close() => throw new NotImplementedException();
+        public void Close() { }
     }
 }

@@ -1,14 +1,6 @@
-// SCAFFOLD (to be replaced): LORMELIN.Microsoft.AppHelper and LORMELIN.Microsoft.Devices signatures only.
+// SCAFFOLD (to be replaced): LORMELIN.Microsoft.Devices signatures only.
 using System;
 using LORMELIN.Cipher;
-
-namespace LORMELIN.Microsoft
-{
-    public static class AppHelper
-    {
-        public static bool InstanceCurrentApp() => throw new NotImplementedException();
-    }
-}
 
 namespace LORMELIN.Microsoft.Devices
 {
