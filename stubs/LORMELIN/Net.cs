@@ -1,81 +1,177 @@
-// SCAFFOLD (to be replaced): LORMELIN.Net and LORMELIN.Net.Tcp signatures only.
+// 替代缺失的 LORMELIN.Net: 问答数据包基类、客户端信息基类与服务管理器基类(单例, 按问题类型分派处理)。
+// TCP 服务与数据包的线上格式见 NetTcp.cs。
 using System;
 using System.Collections.Generic;
 using LORMELIN.Algorithms;
 using LORMELIN.Interfaces;
 using LORMELIN.LitJson;
+using LORMELIN.Net.Tcp;
 
 namespace LORMELIN.Net
 {
+    /// <summary>
+    /// 网络问题数据包: 服务端按其类型全名解析并交给对应的处理
+    /// </summary>
     public class QuestionNetPackage { }
 
+    /// <summary>
+    /// 网络回答数据包
+    /// </summary>
     public class AnswerNetPackage { }
 
-    public class ClientInfo<T> where T : class
+    /// <summary>
+    /// 客户端信息: 一次连接的地址与收发统计
+    /// </summary>
+    /// <typeparam name="T">连接类型</typeparam>
+    public class ClientInfo<T> where T : XTcpClient
     {
-        [Json(false)] public T client;
-        [Json(false)] public T realClient => client;
+        /// <summary>连接</summary>
+        [Json(false)]
+        public T client;
+
+        /// <summary>真实连接</summary>
+        [Json(false)]
+        public T realClient => client;
+
+        /// <summary>IP地址</summary>
+        [Json(exportName = "IP")]
         public string ip { get; set; } = "";
+
+        /// <summary>端口</summary>
+        [Json(exportName = "端口")]
         public int port { get; set; }
+
+        /// <summary>最后一次通讯时间</summary>
+        [Json(exportName = "最后通讯时间")]
         public DateTime lastTime { get; set; } = DateTime.Now;
+
+        /// <summary>接收字节数: 本连接至今读到的字节数(合并时累加)</summary>
+        [Json(exportName = "接收字节数")]
         public long receiveBytes { get; set; }
+
+        /// <summary>接收数据包数量</summary>
+        [Json(exportName = "接收包数")]
         public long receivePackageCount { get; set; }
+
+        /// <summary>发送字节数: 本连接至今写出的字节数(合并时累加)</summary>
+        [Json(exportName = "发送字节数")]
         public long sendBytes { get; set; }
+
+        /// <summary>发送数据包数量</summary>
+        [Json(exportName = "发送包数")]
         public long sendPackageCount { get; set; }
-        public void UpdateReceiveInfo(long readBytes) => throw new NotImplementedException();
-        public void UpdateSendInfo(long writeBytes) => throw new NotImplementedException();
+
+        /// <summary>
+        /// 收到一个数据包后更新接收信息
+        /// </summary>
+        /// <param name="readBytes">本连接至今读到的字节数</param>
+        public void UpdateReceiveInfo(long readBytes)
+        {
+            receiveBytes = readBytes;
+            ++receivePackageCount;
+            lastTime = DateTime.Now;
+        }
+
+        /// <summary>
+        /// 更新发送信息
+        /// </summary>
+        /// <param name="writeBytes">本连接至今写出的字节数</param>
+        public void UpdateSendInfo(long writeBytes)
+        {
+            sendBytes = writeBytes;
+            if (client != null) sendPackageCount = client.writePackageCount;
+            lastTime = DateTime.Now;
+        }
     }
 
+    /// <summary>
+    /// 问题处理表: 每个问题类型(精确类型)一个处理
+    /// </summary>
     public class NetHandles<TManager, TClientInfo>
     {
-        public AnswerNetPackage Call(QuestionNetPackage q, TManager manager, TClientInfo client) => throw new NotImplementedException();
-        public void Register<Q>(Func<Q, TManager, TClientInfo, AnswerNetPackage> handler) where Q : QuestionNetPackage => throw new NotImplementedException();
+        readonly Dictionary<Type, Func<QuestionNetPackage, TManager, TClientInfo, AnswerNetPackage>> handles = new Dictionary<Type, Func<QuestionNetPackage, TManager, TClientInfo, AnswerNetPackage>>();
+
+        /// <summary>
+        /// 调用问题自身类型的处理
+        /// </summary>
+        /// <returns>回答; 无处理时为null</returns>
+        public AnswerNetPackage Call(QuestionNetPackage q, TManager manager, TClientInfo client)
+        {
+            if (q == null) return null;
+            Func<QuestionNetPackage, TManager, TClientInfo, AnswerNetPackage> handle;
+            lock (handles)
+            {
+                handles.TryGetValue(q.GetType(), out handle);
+            }
+            if (handle == null)
+            {
+                Log.WarningFormat("未注册的问题类型: {0}", q.GetType().FullName);
+                return null;
+            }
+            return handle(q, manager, client);
+        }
+
+        /// <summary>
+        /// 注册问题处理; 同一类型再次注册时替换原处理
+        /// </summary>
+        public void Register<Q>(Func<Q, TManager, TClientInfo, AnswerNetPackage> handler) where Q : QuestionNetPackage
+        {
+            if (handler == null) throw new ArgumentNullException(nameof(handler));
+            lock (handles)
+            {
+                handles[typeof(Q)] = (q, manager, client) => handler((Q)q, manager, client);
+            }
+        }
     }
 
+    /// <summary>
+    /// 服务管理器基类
+    /// </summary>
     public abstract class BaseServerManager<TManager, TServer, TClientInfo> : InstanceClass<TManager>, IRun, IStartup, IStop
         where TManager : BaseServerManager<TManager, TServer, TClientInfo>, new()
         where TServer : class
     {
-        protected TServer server => throw new NotImplementedException();
+        TServer _server;
+        readonly object serverLocker = new object();
+
+        /// <summary>服务: 首次使用时由 <see cref="NewServer"/> 创建</summary>
+        protected TServer server
+        {
+            get
+            {
+                if (_server == null)
+                {
+                    lock (serverLocker)
+                    {
+                        if (_server == null) _server = NewServer();
+                    }
+                }
+                return _server;
+            }
+        }
+
+        /// <summary>问题处理表</summary>
         protected NetHandles<TManager, TClientInfo> handles = new NetHandles<TManager, TClientInfo>();
+
+        /// <summary>新建服务</summary>
         protected abstract TServer NewServer();
+
+        /// <summary>注册问题处理</summary>
         protected void Register<Q>(Func<Q, TManager, TClientInfo, AnswerNetPackage> handler) where Q : QuestionNetPackage => handles.Register(handler);
-        public virtual bool Init() => throw new NotImplementedException();
-        public virtual void Release() => throw new NotImplementedException();
+
+        /// <summary>初始化: 创建服务</summary>
+        public virtual bool Init() => server != null;
+
+        /// <summary>释放: 停止服务</summary>
+        public virtual void Release() => Stop();
+
+        /// <summary>启动</summary>
         public abstract bool Startup();
+
+        /// <summary>停止</summary>
         public abstract void Stop();
+
+        /// <summary>是否运行中</summary>
         public abstract bool IsRunning();
-    }
-}
-
-namespace LORMELIN.Net.Tcp
-{
-    public class XTcpClient
-    {
-        public string remoteIP => throw new NotImplementedException();
-        public int remotePort => throw new NotImplementedException();
-        public string remoteAddress => throw new NotImplementedException();
-        public bool isLoopback => throw new NotImplementedException();
-        public bool noDelay { get; set; }
-        public int readTimeout { get; set; }
-        public int writeTimeout { get; set; }
-        public long readBytes => throw new NotImplementedException();
-        public long writeBytes => throw new NotImplementedException();
-    }
-
-    public class XTcpServerS
-    {
-        public Action<XTcpClient> handleClient;
-        public int listenPort => throw new NotImplementedException();
-        public bool Startup(int port) => throw new NotImplementedException();
-        public bool SmartStartup(int port) => throw new NotImplementedException();
-        public void Stop() => throw new NotImplementedException();
-        public bool IsRunning() => throw new NotImplementedException();
-        public void SetRSAPrivateKey(string key) => throw new NotImplementedException();
-    }
-
-    public class XTcpServer<T> where T : XTcpClient
-    {
-        public static bool QuestionHandle(T client, Func<T, LORMELIN.Net.QuestionNetPackage, LORMELIN.Net.AnswerNetPackage> callback) => throw new NotImplementedException();
     }
 }
