@@ -268,15 +268,11 @@ namespace DogServer
 
             if (!server.Startup(port))
             {
-                // If the configured port fails and auto-try is off, start-up carries on with
-                // nothing logged here. Only the fallback path reports failure.
-                if (configFile.config.isAutoTryPort)
+                // With auto-try on, the fallback takes the first free port from DefaultPort up.
+                if (!configFile.config.isAutoTryPort || !server.SmartStartup(DefaultPort)) //尝试自动使用备用端口
                 {
-                    if (!server.SmartStartup(DefaultPort)) //尝试自动使用备用端口
-                    {
-                        Log.Error("启动网络监听失败，端口: " + port.ToString());
-                        return false;
-                    }
+                    Log.Error("启动网络监听失败，端口: " + port.ToString());
+                    return false;
                 }
             }
             // Resets the idle counter before the watch thread starts, so a restart doesn't inherit
@@ -871,12 +867,17 @@ namespace DogServer
                     if (client.realClient.isLoopback)
                     {
                         Log.InfoFormat("环回地址客户端: {0}, 网络加密狗特例情况: 智能跳过用户系统认证！", client.client.remoteAddress);
+                        client.user = UserInfo.Local;
                     }
                     else
                     {
                         Log.ErrorFormat("加密狗服务已启用用户认证系统，客户端版本过低！拒绝客户端:{0} 的认证请求！", client.client.remoteAddress);
                         return null;
                     }
+                }
+                else
+                {
+                    client.user = UserInfo.Default; //补充加上
                 }
                 Log.InfoFormat("客户端:{0} 认证通过! ", client.client.remoteAddress);
 

@@ -45,42 +45,50 @@ namespace LORMELIN.Net
         [Json(exportName = "最后通讯时间")]
         public DateTime lastTime { get; set; } = DateTime.Now;
 
-        /// <summary>接收字节数: 本连接至今读到的字节数(合并时累加)</summary>
+        /// <summary>接收字节数(合并时累加)</summary>
         [Json(exportName = "接收字节数")]
         public long receiveBytes { get; set; }
 
-        /// <summary>接收数据包数量</summary>
+        /// <summary>接收数据包数量(合并时累加)</summary>
         [Json(exportName = "接收包数")]
         public long receivePackageCount { get; set; }
 
-        /// <summary>发送字节数: 本连接至今写出的字节数(合并时累加)</summary>
+        /// <summary>发送字节数(合并时累加)</summary>
         [Json(exportName = "发送字节数")]
         public long sendBytes { get; set; }
 
-        /// <summary>发送数据包数量</summary>
+        /// <summary>发送数据包数量(合并时累加)</summary>
         [Json(exportName = "发送包数")]
         public long sendPackageCount { get; set; }
 
+        long lastReadBytes, lastWriteBytes, lastWritePackageCount;
+
         /// <summary>
-        /// 收到一个数据包后更新接收信息
+        /// 收到一个数据包后更新接收信息: 加上连接自上次更新以来读到的字节数
         /// </summary>
-        /// <param name="readBytes">本连接至今读到的字节数</param>
+        /// <param name="readBytes">连接至今读到的字节数</param>
         public void UpdateReceiveInfo(long readBytes)
         {
-            receiveBytes = readBytes;
+            receiveBytes += readBytes - lastReadBytes;
+            lastReadBytes = readBytes;
             ++receivePackageCount;
             lastTime = DateTime.Now;
         }
 
         /// <summary>
-        /// 更新发送信息
+        /// 更新发送信息: 加上连接自上次更新以来写出的字节数与数据包数
         /// </summary>
-        /// <param name="writeBytes">本连接至今写出的字节数</param>
+        /// <param name="writeBytes">连接至今写出的字节数</param>
         public void UpdateSendInfo(long writeBytes)
         {
-            sendBytes = writeBytes;
-            if (client != null) sendPackageCount = client.writePackageCount;
-            lastTime = DateTime.Now;
+            sendBytes += writeBytes - lastWriteBytes;
+            lastWriteBytes = writeBytes;
+            if (client != null)
+            {
+                var count = client.writePackageCount;
+                sendPackageCount += count - lastWritePackageCount;
+                lastWritePackageCount = count;
+            }
         }
     }
 

@@ -20,6 +20,8 @@ namespace DogServer.Tests
         public bool closed { get; private set; }
         /// <summary>最近一个回答的 JSON 与签名(无私钥时为null)</summary>
         public string json, signature;
+        /// <summary>本端端口(服务端看到的客户端端口)</summary>
+        public int localPort => ((IPEndPoint)tcp.Client.LocalEndPoint).Port;
 
         public TestClient(int port)
         {
