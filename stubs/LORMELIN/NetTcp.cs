@@ -218,10 +218,11 @@ namespace LORMELIN.Net.Tcp
                 clients.CopyTo(cs);
             }
             if (l == null) return;
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
             try { l.Stop(); } catch { }
             foreach (var c in cs) c.Close();
             if (t != null && t != Thread.CurrentThread) t.Join(1000);
-            Log.InfoFormat("停止监听端口: {0}", ((IPEndPoint)l.LocalEndpoint).Port);
+            Log.InfoFormat("停止监听端口: {0}", port);
         }
 
         /// <summary>是否正在监听</summary>
@@ -255,6 +256,7 @@ namespace LORMELIN.Net.Tcp
                         if (listener != l) return;
                     }
                     Log.Exception("接受客户端连接异常: " + ex.Message);
+                    Thread.Sleep(100);
                     continue;
                 }
 

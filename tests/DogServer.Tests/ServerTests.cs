@@ -40,7 +40,7 @@ namespace DogServer.Tests
         }
 
         /// <summary>
-        /// 插入加密狗并启动服务运行测试; 结束时注销统计监听、拔出加密狗、停止服务
+        /// 插入加密狗并启动服务运行测试; 结束时拔出加密狗、停止服务、注销统计监听
         /// </summary>
         static void Run(EXLocalOrNet localOrNet, int pcCountWhenNet, int port, Action<DogData, DogDevice> test)
         {
@@ -56,9 +56,9 @@ namespace DogServer.Tests
             }
             finally
             {
-                MsgManager.instance.Unregister(StatisticsInfo.instance);
                 DogDevice.PullOut(dog);
                 StopServer();
+                MsgManager.instance.Unregister(StatisticsInfo.instance);
             }
         }
 
