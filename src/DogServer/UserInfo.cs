@@ -111,8 +111,8 @@ namespace DogServer
             {
                 if (clients.Remove(clientInfo))
                 {
-                    ipClients.Remove(clientInfo.ip);
-                    deviceIDClients.Remove(clientInfo.deviceID);
+                    if (!clients.Any(c => c.ip == clientInfo.ip)) ipClients.Remove(clientInfo.ip);
+                    if (!clients.Any(c => c.deviceID == clientInfo.deviceID)) deviceIDClients.Remove(clientInfo.deviceID);
                     return true;
                 }
             }
