@@ -34,7 +34,7 @@ namespace DogServer.Tests
                 c.blackList = new DeviceDataListSet();
                 c.watchTaskSleepSeconds = 60;
                 c.autoTryPort = 0;
-                c.port = port;
+                if (port != 0) c.port = port;
                 Assert.True(port == 0 ? UserManager.instance.Startup() : server.Startup());
                 foreach (var u in users) Assert.True(UserManager.instance.db.Insert(u));
                 body();
