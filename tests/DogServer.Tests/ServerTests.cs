@@ -35,8 +35,7 @@ namespace DogServer.Tests
 
         static void StopServer()
         {
-            try { server.Stop(); }
-            catch (NotImplementedException) { ClientManager.instance.Stop(); } // UserServer.Stop 仍是骨架(users 分支)时
+            server.Stop();
         }
 
         /// <summary>
