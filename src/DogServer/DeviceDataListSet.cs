@@ -146,8 +146,8 @@ namespace DogServer
 
         public bool Invalid(string id)
         {
-            // A null or empty id is treated as listed.
-            if (string.IsNullOrEmpty(id)) return true;
+            // A null or empty id (e.g. a V3-or-earlier client that lost its device ID) is not listed.
+            if (string.IsNullOrEmpty(id)) return false;
             lock (lockObject)
             {
                 var d = datas.FirstOrDefault(i => i.id == id);

@@ -108,6 +108,9 @@ namespace DogServer.Tests
                     var dogTime = c.Ask<DogTimeA>(new DogTimeQ()).dogTime;
                     Assert.InRange(dogTime, DateTime.Now.AddDays(2).AddMinutes(-1), DateTime.Now.AddDays(2));
 
+                    // 设备ID丢失的旧版客户端: 空的黑名单不拒绝
+                    Assert.Equal("", c.Ask<SCDA_V1>(new SCDQ_V1()).error);
+
                     Assert.Null(c.Ask("System.String\n\"\""));
                     Assert.True(c.closed);
                 }
