@@ -82,7 +82,7 @@ namespace LORMELIN.Microsoft.Devices
 
             if (string.IsNullOrEmpty(code))
             {
-                Log.Error("设备激活码为空，请凭设备序列号 " + serialNumber + " 获取设备激活码！");
+                Log.Error("设备激活码为空！本机设备序列号: " + serialNumber);
             }
             else
             {

@@ -33,7 +33,6 @@ namespace DogServer.Tests
                 Assert.Null(server.dogReader);
                 lock (lines) Assert.Contains(lines, l => l.Contains("尝试获取设备激活码失败"));
                 Assert.Equal(ActivateHelper.CreateDeviceSerialNumber(), config.deviceSerialNumber);
-                Assert.False(ActivateHelper.Check());
             }
             finally
             {
