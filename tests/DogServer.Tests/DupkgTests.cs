@@ -18,11 +18,12 @@ namespace DogServer.Tests
         public void DupkgMode_StartRefusedByActivation_SerialNumberLandsInConfig()
         {
             var server = XDogServer.instance;
-            server.configFile.Load("Config.json");
+            server.Init();
             var config = server.configFile.config;
             var lines = new List<string>();
             Action<ELogType, string> onLog = (t, s) => { lock (lines) lines.Add(s); };
             Log.onLog += onLog;
+            var dog = TestDog.Plug(SafetyCertificateData.EXLocalOrNet.Local); // Dupkg 模式不用加密狗
             try
             {
                 config.useDupkgInsteadOfDog = 1;
@@ -30,13 +31,16 @@ namespace DogServer.Tests
                 config.deviceActivateCode = "not-a-code";
                 config.port = 17300;
                 config.autoTryPort = 0;
-                Assert.Null(server.dogReader);
+                Assert.False(server.Startup());
+                Assert.False(server.IsRunning());
                 lock (lines) Assert.Contains(lines, l => l.Contains("尝试获取设备激活码失败"));
                 Assert.Equal(ActivateHelper.CreateDeviceSerialNumber(), config.deviceSerialNumber);
             }
             finally
             {
                 Log.onLog -= onLog;
+                LORMELIN.PluginDog.DogDevice.PullOut(dog);
+                if (server.IsRunning()) server.Stop();
                 config.useDupkgInsteadOfDog = 0;
                 config.deviceActivateCode = "";
             }
