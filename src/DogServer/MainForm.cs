@@ -488,26 +488,29 @@ namespace DogServer
         /// <summary>
         /// 修改用户账户数据库(修改期间用户验证不使用缓存)
         /// </summary>
-        bool ModifyUsers(string what, Action action)
+        bool ModifyUsers(string what, Func<bool> action)
         {
             var userManager = UserManager.instance;
             userManager.BeginModify();
             try
             {
-                action();
-                Log.Info(what);
-                return true;
+                if (action())
+                {
+                    Log.Info(what);
+                    return true;
+                }
+                Log.Error(what + " 失败！");
             }
             catch (Exception ex)
             {
-                Log.ExceptionFormat("{0}异常: {1}", what, ex);
-                labelUserMessage.Text = what + "失败！";
-                return false;
+                Log.ExceptionFormat("{0} 异常: {1}", what, ex);
             }
             finally
             {
                 userManager.EndModify();
             }
+            labelUserMessage.Text = what + " 失败！";
+            return false;
         }
 
         private void buttonAddUser_Click(object sender, EventArgs e)
@@ -565,11 +568,9 @@ namespace DogServer
                     return;
                 }
                 var oldName = editingUserName;
+                // 先以新名称插入, 成功后再删除原账户
                 if (!ModifyUsers(string.Format("用户账户[{0}]更名为: {1}", oldName, user.name), () =>
-                {
-                    UserManager.instance.db.Delete<User>(nameof(User.name), oldName);
-                    UserManager.instance.db.Insert(user);
-                })) return;
+                    UserManager.instance.db.Insert(user) && UserManager.instance.db.Delete<User>(nameof(User.name), oldName))) return;
             }
             else if (!ModifyUsers("修改用户账户: " + user.name, () => UserManager.instance.db.Update(user, nameof(User.name)))) return;
 
