@@ -8,6 +8,7 @@ using LORMELIN.IO;
 using LORMELIN.Message;
 using LORMELIN.PluginCommonUtils.Safety;
 using LORMELIN.PluginDog;
+using LORMELIN.Windows.Forms;
 using Xunit;
 
 namespace DogServer.Tests
@@ -59,7 +60,7 @@ namespace DogServer.Tests
         [Fact]
         public void Window_InitialisesServer_AutoStartsAndStarts_WithoutDongle_Fails()
         {
-            Configure(c => { c.port = 17400; c.autoStartServer = 1; c.autoTryStartServerCount = 2; c.outputLog = 1; c.maxLogShowCount = 3; });
+            Configure(c => { c.port = 17400; c.blackList = new DeviceDataListSet(); c.autoStartServer = 1; c.autoTryStartServerCount = 2; c.outputLog = 1; c.maxLogShowCount = 3; });
             var recorder = new Recorder();
             MsgManager.instance.Register(recorder);
             MainForm.hostProgramListenPort = 17401;
@@ -77,6 +78,31 @@ namespace DogServer.Tests
                 Assert.Equal(new[] { EMsg.WillStartServer, EMsg.ServerStartFailed }, recorder.Take());
                 WaitFor(() => form.listBoxLog.Items.Count == 3);
                 Assert.Contains("未找到有效的加密狗", form.listBoxLog.Items.Cast<string>().Last());
+
+                //IP黑名单: ItemsForm 中添加一项(定时器操作模态对话框)
+                int step = 0, ticks = 0;
+                var timer = new System.Windows.Forms.Timer { Interval = 30 };
+                timer.Tick += (s, e) =>
+                {
+                    var forms = Application.OpenForms.Cast<Form>().ToList();
+                    var items = forms.OfType<ItemsForm<ItemData>>().FirstOrDefault();
+                    var editor = forms.FirstOrDefault(f => f.Text == "添加");
+                    if (++ticks > 150) forms.Where(f => f != form).ToList().ForEach(f => f.Close()); //有界等待
+                    else if (step == 0 && items != null) { step = 1; items.BeginInvoke((Action)items.buttonAdd.PerformClick); } //Mono 的定时器不重入
+                    else if (step == 1 && editor != null)
+                    {
+                        step = 2;
+                        ((ItemData)editor.Controls.OfType<PropertyGrid>().Single().SelectedObject).id = "10.9.9.9";
+                        editor.DialogResult = DialogResult.OK;
+                    }
+                    else if (step == 2 && editor == null && items?.listView.Items.Count == 1) { step = 3; items.Close(); }
+                };
+                form.tabControl.SelectedTab = form.tabPageBlackList;
+                timer.Start();
+                form.buttonBlackListIP.PerformClick();
+                timer.Dispose();
+                Assert.Equal(3, step);
+                Assert.Single(form.listViewBlackListIP.Items);
             }
             finally
             {
@@ -91,6 +117,7 @@ namespace DogServer.Tests
             var saved = new JsonFile<ConfigData>();
             saved.Load("Config.json");
             Assert.Equal(17401, saved.config.port);
+            Assert.True(saved.config.blackList.ips.InList("10.9.9.9"));
         }
 
         [Fact]
