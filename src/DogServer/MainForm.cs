@@ -309,14 +309,18 @@ namespace DogServer
 
         static bool IsSimple(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(decimal);
 
+        static int Depth(Type type) => type == null ? 0 : Depth(type.BaseType) + 1;
+
         /// <summary>
-        /// 列表列: 可浏览、未标记 [ColumnHeader(ignore = true)] 的简单类型属性
+        /// 列表列: 可浏览、未标记 [ColumnHeader(ignore = true)] 的简单类型属性; 基类的在前, 同一类中按声明顺序
         /// </summary>
         static PropertyDescriptor[] Columns(Type type)
         {
             return TypeDescriptor.GetProperties(type).Cast<PropertyDescriptor>()
                 .Where(p => p.IsBrowsable && IsSimple(p.PropertyType) && !((p.Attributes[typeof(ColumnHeaderAttribute)] as ColumnHeaderAttribute)?.ignore ?? false))
-                .ToArray();
+                .Select(p => new { p, info = type.GetProperty(p.Name, p.PropertyType) })
+                .OrderBy(c => Depth(c.info?.DeclaringType)).ThenBy(c => c.info?.MetadataToken ?? 0)
+                .Select(c => c.p).ToArray();
         }
 
         static void SetColumns(ListView listView, PropertyDescriptor[] columns)

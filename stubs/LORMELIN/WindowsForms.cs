@@ -235,7 +235,7 @@ namespace LORMELIN.Windows.Forms
 
         readonly PropertyDescriptor[] columns = ItemColumns.Get(typeof(T));
         internal readonly ListView listView = ItemColumns.NewListView(true);
-        internal readonly FlowLayoutPanel buttonsPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false };
+        internal readonly FlowLayoutPanel buttonsPanel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
 
         public SelectItemForm()
         {
@@ -272,7 +272,6 @@ namespace LORMELIN.Windows.Forms
         {
             buttonsPanel.SuspendLayout();
             buttonsPanel.Controls.Clear();
-            buttonsPanel.WrapContents = false;
             for (int i = 0; i < count; i++)
             {
                 var button = ItemColumns.NewButton((i + 1).ToString(), null);
