@@ -103,10 +103,13 @@ namespace DogServer.Tests
                 timer.Dispose();
                 Assert.Equal(3, step);
                 Assert.Single(form.listViewBlackListIP.Items);
+
+                System.Threading.Tasks.Task.Run(() => form.NeedClose("测试")).Wait(); //服务线程要求关闭
+                WaitFor(() => form.IsDisposed);
             }
             finally
             {
-                form.Close();
+                if (!form.IsDisposed) form.Close();
                 form.Dispose();
                 MsgManager.instance.Unregister(recorder);
                 MainForm.hostProgramListenPort = 0;
