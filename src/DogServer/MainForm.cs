@@ -540,7 +540,7 @@ namespace DogServer
 
         private void buttonDeleteUser_Click(object sender, EventArgs e)
         {
-            if (!(propertyGridUser.SelectedObject is User user) || editingUserName == null) return;
+            if (!(propertyGridUser.SelectedObject is User) || editingUserName == null) return;
             ModifyUsers("删除用户账户: " + editingUserName, () => UserManager.instance.db.Delete<User>(nameof(User.name), editingUserName));
             UpdateUsers();
         }
