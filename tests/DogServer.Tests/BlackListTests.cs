@@ -21,7 +21,7 @@ namespace DogServer.Tests
             Assert.True(list.InList("1.1.1.1"));
             Assert.False(list.Invalid("2.2.2.2")); //已过期
             Assert.False(list.Invalid("3.3.3.3"));
-            Assert.True(list.Invalid(""));
+            Assert.False(list.Invalid("")); //空ID不在列表中
 
             Assert.True(list.Remove(new ItemData { id = "1.1.1.1" }));
             Assert.False(list.InList("1.1.1.1"));
