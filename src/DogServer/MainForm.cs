@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using LORMELIN;
-using LORMELIN.ComponentModel;
 using LORMELIN.Extension.Base;
 using LORMELIN.Message;
 using LORMELIN.Windows.Forms;
@@ -63,10 +62,10 @@ namespace DogServer
         /// </summary>
         string editingUserName;
 
-        static readonly PropertyDescriptor[] clientColumns = Columns(typeof(ClientInfo));
-        static readonly PropertyDescriptor[] statisticsColumns = Columns(typeof(StatisticsInfo.Info));
-        static readonly PropertyDescriptor[] itemColumns = Columns(typeof(ItemData));
-        static readonly PropertyDescriptor[] userColumns = Columns(typeof(User));
+        static readonly PropertyDescriptor[] clientColumns = ItemColumns.Get(typeof(ClientInfo));
+        static readonly PropertyDescriptor[] statisticsColumns = ItemColumns.Get(typeof(StatisticsInfo.Info));
+        static readonly PropertyDescriptor[] itemColumns = ItemColumns.Get(typeof(ItemData));
+        static readonly PropertyDescriptor[] userColumns = ItemColumns.Get(typeof(User));
 
         /// <summary>
         /// 构造
@@ -75,11 +74,11 @@ namespace DogServer
         {
             InitializeComponent();
 
-            SetColumns(listViewClients, clientColumns);
-            SetColumns(listViewStatistics, statisticsColumns);
-            SetColumns(listViewBlackListIP, itemColumns);
-            SetColumns(listViewBlackListDevice, itemColumns);
-            SetColumns(listViewUsers, userColumns);
+            ItemColumns.SetColumns(listViewClients, clientColumns);
+            ItemColumns.SetColumns(listViewStatistics, statisticsColumns);
+            ItemColumns.SetColumns(listViewBlackListIP, itemColumns);
+            ItemColumns.SetColumns(listViewBlackListDevice, itemColumns);
+            ItemColumns.SetColumns(listViewUsers, userColumns);
 
             if (startWithMinimized) WindowState = FormWindowState.Minimized;
         }
@@ -307,45 +306,6 @@ namespace DogServer
 
         #region 列表
 
-        static bool IsSimple(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(decimal);
-
-        static int Depth(Type type) => type == null ? 0 : Depth(type.BaseType) + 1;
-
-        /// <summary>
-        /// 列表列: 可浏览、未标记 [ColumnHeader(ignore = true)] 的简单类型属性; 基类的在前, 同一类中按声明顺序
-        /// </summary>
-        static PropertyDescriptor[] Columns(Type type)
-        {
-            return TypeDescriptor.GetProperties(type).Cast<PropertyDescriptor>()
-                .Where(p => p.IsBrowsable && IsSimple(p.PropertyType) && !((p.Attributes[typeof(ColumnHeaderAttribute)] as ColumnHeaderAttribute)?.ignore ?? false))
-                .Select(p => new { p, info = type.GetProperty(p.Name, p.PropertyType) })
-                .OrderBy(c => Depth(c.info?.DeclaringType)).ThenBy(c => c.info?.MetadataToken ?? 0)
-                .Select(c => c.p).ToArray();
-        }
-
-        static void SetColumns(ListView listView, PropertyDescriptor[] columns)
-        {
-            listView.Columns.Clear();
-            foreach (var pd in columns) listView.Columns.Add(pd.DisplayName, 110);
-        }
-
-        static string[] Texts(object item, PropertyDescriptor[] columns)
-        {
-            return columns.Select(pd =>
-            {
-                try
-                {
-                    var v = pd.GetValue(item);
-                    if (v is DateTime dt) return dt.ToDefaultFormat();
-                    return pd.Converter.ConvertToString(v) ?? "";
-                }
-                catch (Exception ex)
-                {
-                    return ex.Message;
-                }
-            }).ToArray();
-        }
-
         /// <summary>
         /// 用项重新填充列表, 尽量保持原来选中的项
         /// </summary>
@@ -356,7 +316,7 @@ namespace DogServer
             listView.Items.Clear();
             foreach (var item in items)
             {
-                listView.Items.Add(new ListViewItem(Texts(item, columns)) { Tag = item, Selected = selected.Contains(item) });
+                listView.Items.Add(new ListViewItem(ItemColumns.Texts(item, columns)) { Tag = item, Selected = selected.Contains(item) });
             }
             listView.EndUpdate();
         }
@@ -581,7 +541,7 @@ namespace DogServer
             editingUserName = user.name;
             foreach (ListViewItem lvi in listViewUsers.SelectedItems)
             {
-                var texts = Texts(lvi.Tag, userColumns);
+                var texts = ItemColumns.Texts(lvi.Tag, userColumns);
                 for (int i = 0; i < texts.Length && i < lvi.SubItems.Count; i++) lvi.SubItems[i].Text = texts[i];
             }
         }

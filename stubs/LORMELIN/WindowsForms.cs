@@ -6,6 +6,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using LORMELIN.ComponentModel;
 using LORMELIN.Extension.Base;
 
 namespace LORMELIN.Windows.Forms
@@ -17,13 +18,22 @@ namespace LORMELIN.Windows.Forms
     public enum EFormFunc { None = 0, Add = 1, Remove = 2, Modify = 4, ALL = Add | Remove | Modify }
 
     /// <summary>
-    /// 列表列: 类型中可浏览的简单类型属性, 列头为其显示名称
+    /// 列表列: 类型中可浏览、未标记 [ColumnHeader(ignore = true)] 的简单类型属性, 列头为其显示名称; 基类的在前, 同一类中按声明顺序
     /// </summary>
-    static class ItemColumns
+    public static class ItemColumns
     {
         static bool IsSimple(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(DateTime) || t == typeof(TimeSpan) || t == typeof(decimal);
 
-        public static PropertyDescriptor[] Get(Type type) => TypeDescriptor.GetProperties(type).Cast<PropertyDescriptor>().Where(p => p.IsBrowsable && IsSimple(p.PropertyType)).ToArray();
+        static int Depth(Type type) => type == null ? 0 : Depth(type.BaseType) + 1;
+
+        public static PropertyDescriptor[] Get(Type type)
+        {
+            return TypeDescriptor.GetProperties(type).Cast<PropertyDescriptor>()
+                .Where(p => p.IsBrowsable && IsSimple(p.PropertyType) && !((p.Attributes[typeof(ColumnHeaderAttribute)] as ColumnHeaderAttribute)?.ignore ?? false))
+                .Select(p => new { p, info = type.GetProperty(p.Name, p.PropertyType) })
+                .OrderBy(c => Depth(c.info?.DeclaringType)).ThenBy(c => c.info?.MetadataToken ?? 0)
+                .Select(c => c.p).ToArray();
+        }
 
         /// <summary>
         /// 设置列头; 没有可显示的属性时只有一列(项的字符串)
@@ -37,9 +47,13 @@ namespace LORMELIN.Windows.Forms
 
         public static ListViewItem NewItem(object item, PropertyDescriptor[] pds)
         {
-            var texts = pds.Length == 0 ? new[] { item?.ToString() ?? "" } : pds.Select(pd => Text(pd, item)).ToArray();
-            return new ListViewItem(texts) { Tag = item };
+            return new ListViewItem(Texts(item, pds)) { Tag = item };
         }
+
+        /// <summary>
+        /// 项在各列中的文本; 没有列时为项的字符串
+        /// </summary>
+        public static string[] Texts(object item, PropertyDescriptor[] pds) => pds.Length == 0 ? new[] { item?.ToString() ?? "" } : pds.Select(pd => Text(pd, item)).ToArray();
 
         static string Text(PropertyDescriptor pd, object item)
         {
