@@ -1,6 +1,7 @@
 // 替代缺失的 LORMELIN.Net: 问答数据包基类、客户端信息基类与服务管理器基类(单例, 按问题类型分派处理)。
 // TCP 服务与数据包的线上格式见 NetTcp.cs。
 using System;
+using System.ComponentModel;
 using System.Collections.Generic;
 using LORMELIN.Algorithms;
 using LORMELIN.Interfaces;
@@ -34,31 +35,31 @@ namespace LORMELIN.Net
         public T realClient => client;
 
         /// <summary>IP地址</summary>
-        [Json(exportName = "IP")]
+        [Json(exportName = "IP"), DisplayName("IP")]
         public string ip { get; set; } = "";
 
         /// <summary>端口</summary>
-        [Json(exportName = "端口")]
+        [Json(exportName = "端口"), DisplayName("端口")]
         public int port { get; set; }
 
         /// <summary>最后一次通讯时间</summary>
-        [Json(exportName = "最后通讯时间")]
+        [Json(exportName = "最后通讯时间"), DisplayName("最后通讯时间")]
         public DateTime lastTime { get; set; } = DateTime.Now;
 
         /// <summary>接收字节数(合并时累加)</summary>
-        [Json(exportName = "接收字节数")]
+        [Json(exportName = "接收字节数"), DisplayName("接收字节数")]
         public long receiveBytes { get; set; }
 
         /// <summary>接收数据包数量(合并时累加)</summary>
-        [Json(exportName = "接收包数")]
+        [Json(exportName = "接收包数"), DisplayName("接收包数")]
         public long receivePackageCount { get; set; }
 
         /// <summary>发送字节数(合并时累加)</summary>
-        [Json(exportName = "发送字节数")]
+        [Json(exportName = "发送字节数"), DisplayName("发送字节数")]
         public long sendBytes { get; set; }
 
         /// <summary>发送数据包数量(合并时累加)</summary>
-        [Json(exportName = "发送包数")]
+        [Json(exportName = "发送包数"), DisplayName("发送包数")]
         public long sendPackageCount { get; set; }
 
         long lastReadBytes, lastWriteBytes, lastWritePackageCount;
