@@ -307,21 +307,6 @@ namespace DogServer
         #region 列表
 
         /// <summary>
-        /// 用项重新填充列表, 尽量保持原来选中的项
-        /// </summary>
-        static void Fill<T>(ListView listView, IEnumerable<T> items, PropertyDescriptor[] columns)
-        {
-            var selected = listView.SelectedItems.Cast<ListViewItem>().Select(lvi => lvi.Tag).ToList();
-            listView.BeginUpdate();
-            listView.Items.Clear();
-            foreach (var item in items)
-            {
-                listView.Items.Add(new ListViewItem(ItemColumns.Texts(item, columns)) { Tag = item, Selected = selected.Contains(item) });
-            }
-            listView.EndUpdate();
-        }
-
-        /// <summary>
         /// 复制服务线程也在修改的集合(正被修改时放弃本次, 等下一条消息再更新)
         /// </summary>
         static bool TryCopy<T>(Func<IEnumerable<T>> source, out List<T> items)
@@ -344,7 +329,7 @@ namespace DogServer
 
         void UpdateClients()
         {
-            if (TryCopy(() => ClientManager.instance.clients.Values, out var clients)) Fill(listViewClients, clients, clientColumns);
+            if (TryCopy(() => ClientManager.instance.clients.Values, out var clients)) ItemColumns.Fill(listViewClients, clients, clientColumns);
         }
 
         private void buttonRemoveClient_Click(object sender, EventArgs e)
@@ -370,7 +355,7 @@ namespace DogServer
                     s.currentAuthenticationCount, s.totalAuthenticationCount, s.totalConnectCount, s.clientCount, s.deviceCount, s.ipCount, s.startTime.ToDefaultFormat());
             }
             catch (InvalidOperationException) { return; } //统计信息正被修改, 等下一条消息再更新
-            if (TryCopy(() => s.infos.Values, out var infos)) Fill(listViewStatistics, infos, statisticsColumns);
+            if (TryCopy(() => s.infos.Values, out var infos)) ItemColumns.Fill(listViewStatistics, infos, statisticsColumns);
         }
 
         #endregion 统计信息
@@ -380,8 +365,8 @@ namespace DogServer
         void UpdateBlackList()
         {
             var blackList = dogServer.configFile.config.blackList;
-            if (TryCopy(() => blackList.ips.datas, out var ips)) Fill(listViewBlackListIP, ips, itemColumns);
-            if (TryCopy(() => blackList.devices.datas, out var devices)) Fill(listViewBlackListDevice, devices, itemColumns);
+            if (TryCopy(() => blackList.ips.datas, out var ips)) ItemColumns.Fill(listViewBlackListIP, ips, itemColumns);
+            if (TryCopy(() => blackList.devices.datas, out var devices)) ItemColumns.Fill(listViewBlackListDevice, devices, itemColumns);
         }
 
         /// <summary>
@@ -428,7 +413,7 @@ namespace DogServer
                 }
             }
             listViewUsers.SelectedItems.Clear();
-            Fill(listViewUsers, users, userColumns);
+            ItemColumns.Fill(listViewUsers, users, userColumns);
             labelUserMessage.Text = userSystemOnLine ? "用户数: " + users.Count : "用户系统未上线";
         }
 
@@ -539,11 +524,7 @@ namespace DogServer
             else if (!ModifyUsers("修改用户账户: " + user.name, () => UserManager.instance.db.Update(user, nameof(User.name)))) return;
 
             editingUserName = user.name;
-            foreach (ListViewItem lvi in listViewUsers.SelectedItems)
-            {
-                var texts = ItemColumns.Texts(lvi.Tag, userColumns);
-                for (int i = 0; i < texts.Length && i < lvi.SubItems.Count; i++) lvi.SubItems[i].Text = texts[i];
-            }
+            ItemColumns.UpdateSelectedTexts(listViewUsers, userColumns);
         }
 
         #endregion 用户管理

@@ -224,6 +224,17 @@ namespace LORMELIN.DataBase
 
         static string ColumnName<T>(string field) => FieldColumn.Find(typeof(T), field)?.columnName ?? field;
 
+        /// <summary>
+        /// 某列等于某值的条件(参数 @p0); 值按该列的规则转为数据库值
+        /// </summary>
+        /// <param name="field">成员名或列名</param>
+        static string WhereEquals<T>(string field, object value, out object dbValue)
+        {
+            var c = FieldColumn.Find(typeof(T), field);
+            dbValue = c != null ? c.ToDbValue(value) : ToDbValue(value);
+            return $" WHERE {Quote(c?.columnName ?? field)} = @p0";
+        }
+
         DbCommand NewCommand(string sql, params object[] values)
         {
             var conn = connection;
@@ -326,9 +337,8 @@ namespace LORMELIN.DataBase
         /// <param name="value">值</param>
         public T SelectFirst<T>(string field, object value) where T : class, new()
         {
-            var c = FieldColumn.Find(typeof(T), field);
-            var dbValue = c != null ? c.ToDbValue(value) : ToDbValue(value);
-            return Select<T>($"SELECT * FROM {TableName<T>()} WHERE {Quote(ColumnName<T>(field))} = @p0 LIMIT 1", dbValue).FirstOrDefault();
+            var where = WhereEquals<T>(field, value, out var dbValue);
+            return Select<T>($"SELECT * FROM {TableName<T>()}{where} LIMIT 1", dbValue).FirstOrDefault();
         }
 
         /// <summary>
@@ -379,11 +389,10 @@ namespace LORMELIN.DataBase
         /// <param name="value">值</param>
         public bool Delete<T>(string keyField, object value)
         {
-            var c = FieldColumn.Find(typeof(T), keyField);
-            var dbValue = c != null ? c.ToDbValue(value) : ToDbValue(value);
+            var where = WhereEquals<T>(keyField, value, out var dbValue);
             try
             {
-                return Execute($"DELETE FROM {TableName<T>()} WHERE {Quote(ColumnName<T>(keyField))} = @p0", dbValue) > 0;
+                return Execute($"DELETE FROM {TableName<T>()}{where}", dbValue) > 0;
             }
             catch (DbException ex)
             {

@@ -51,6 +51,35 @@ namespace LORMELIN.Windows.Forms
         }
 
         /// <summary>
+        /// 用项重新填充列表, 保持原来选中的项
+        /// </summary>
+        public static void Fill<T>(ListView listView, IEnumerable<T> items, PropertyDescriptor[] pds)
+        {
+            var selected = listView.SelectedItems.Cast<ListViewItem>().Select(lvi => lvi.Tag).ToList();
+            listView.BeginUpdate();
+            listView.Items.Clear();
+            foreach (var item in items)
+            {
+                var lvi = NewItem(item, pds);
+                lvi.Selected = selected.Contains(item);
+                listView.Items.Add(lvi);
+            }
+            listView.EndUpdate();
+        }
+
+        /// <summary>
+        /// 按项的当前值更新列表中选中行的文本
+        /// </summary>
+        public static void UpdateSelectedTexts(ListView listView, PropertyDescriptor[] pds)
+        {
+            foreach (ListViewItem lvi in listView.SelectedItems)
+            {
+                var texts = Texts(lvi.Tag, pds);
+                for (int i = 0; i < texts.Length && i < lvi.SubItems.Count; i++) lvi.SubItems[i].Text = texts[i];
+            }
+        }
+
+        /// <summary>
         /// 项在各列中的文本; 没有列时为项的字符串
         /// </summary>
         public static string[] Texts(object item, PropertyDescriptor[] pds) => pds.Length == 0 ? new[] { item?.ToString() ?? "" } : pds.Select(pd => Text(pd, item)).ToArray();
@@ -83,6 +112,23 @@ namespace LORMELIN.Windows.Forms
             var button = new Button { Text = text, AutoSize = true, Margin = new Padding(4) };
             if (onClick != null) button.Click += onClick;
             return button;
+        }
+
+        /// <summary>
+        /// 底部的确定与取消按钮, 并设为窗体的确定与取消按钮
+        /// </summary>
+        public static FlowLayoutPanel NewOkCancelPanel(Form form)
+        {
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
+            var cancel = NewButton("取消", null);
+            cancel.DialogResult = DialogResult.Cancel;
+            var ok = NewButton("确定", null);
+            ok.DialogResult = DialogResult.OK;
+            panel.Controls.Add(cancel);
+            panel.Controls.Add(ok);
+            form.AcceptButton = ok;
+            form.CancelButton = cancel;
+            return panel;
         }
     }
 
@@ -173,13 +219,8 @@ namespace LORMELIN.Windows.Forms
         /// </summary>
         void UpdateItems()
         {
-            listView.BeginUpdate();
-            listView.Items.Clear();
-            foreach (var item in items.ToList())
-            {
-                listView.Items.Add(ItemColumns.NewItem(item, columns));
-            }
-            listView.EndUpdate();
+            listView.SelectedItems.Clear();
+            ItemColumns.Fill(listView, items.ToList(), columns);
             propertyGrid.SelectedObject = null;
         }
 
@@ -189,18 +230,8 @@ namespace LORMELIN.Windows.Forms
             if (item == null) return;
             using (var editor = new Form { Text = "添加", StartPosition = FormStartPosition.CenterParent, Size = new Size(420, 420), MinimizeBox = false, MaximizeBox = false, ShowInTaskbar = false })
             {
-                var grid = new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, SelectedObject = item };
-                var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-                var cancel = ItemColumns.NewButton("取消", null);
-                cancel.DialogResult = DialogResult.Cancel;
-                var ok = ItemColumns.NewButton("确定", null);
-                ok.DialogResult = DialogResult.OK;
-                buttons.Controls.Add(cancel);
-                buttons.Controls.Add(ok);
-                editor.Controls.Add(grid);
-                editor.Controls.Add(buttons);
-                editor.AcceptButton = ok;
-                editor.CancelButton = cancel;
+                editor.Controls.Add(new PropertyGrid { Dock = DockStyle.Fill, ToolbarVisible = false, SelectedObject = item });
+                editor.Controls.Add(ItemColumns.NewOkCancelPanel(editor));
                 if (editor.ShowDialog(this) != DialogResult.OK) return;
             }
 
@@ -229,11 +260,7 @@ namespace LORMELIN.Windows.Forms
         {
             if (!(propertyGrid.SelectedObject is T item)) return;
             onModify?.Invoke(item);
-            foreach (ListViewItem lvi in listView.SelectedItems)
-            {
-                var updated = ItemColumns.NewItem(lvi.Tag, columns);
-                for (int i = 0; i < updated.SubItems.Count && i < lvi.SubItems.Count; i++) lvi.SubItems[i].Text = updated.SubItems[i].Text;
-            }
+            ItemColumns.UpdateSelectedTexts(listView, columns);
         }
     }
 
@@ -261,19 +288,9 @@ namespace LORMELIN.Windows.Forms
 
             ItemColumns.SetColumns(listView, columns);
 
-            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-            var cancel = ItemColumns.NewButton("取消", null);
-            cancel.DialogResult = DialogResult.Cancel;
-            var ok = ItemColumns.NewButton("确定", null);
-            ok.DialogResult = DialogResult.OK;
-            bottom.Controls.Add(cancel);
-            bottom.Controls.Add(ok);
-            AcceptButton = ok;
-            CancelButton = cancel;
-
             Controls.Add(listView);
             Controls.Add(buttonsPanel);
-            Controls.Add(bottom);
+            Controls.Add(ItemColumns.NewOkCancelPanel(this));
         }
 
         /// <summary>
