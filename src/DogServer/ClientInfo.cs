@@ -230,7 +230,7 @@ namespace DogServer
         /// <param name="other">其他客户端对象</param>
         public void Merge(ClientInfo other)
         {
-            if (other == null) return;
+            if (other == null || other == this) return;
 
             // An already known device ID is kept; only an empty one is filled in from the other
             // object.
@@ -248,6 +248,10 @@ namespace DogServer
             sendPackageCount += other.sendPackageCount;
 
             connectCount += other.connectCount;
+
+            //已合并的计数清零, 再次合并时只累加此后新增的部分
+            other.receiveBytes = other.receivePackageCount = other.sendBytes = other.sendPackageCount = 0;
+            other.connectCount = 0;
         }
 
         /// <summary>

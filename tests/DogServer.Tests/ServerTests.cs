@@ -147,22 +147,23 @@ namespace DogServer.Tests
         {
             Run(EXLocalOrNet.Net, -1, 17103, (dogData, dog) =>
             {
-                int port = 0;
-                for (int i = 0; i < 2; i++)
+                int port = 0, asked = 0;
+                foreach (var times in new[] { 3, 2 })
                 {
                     using (var c = new TestClient(17103))
                     {
-                        c.Ask<SCDA_V5>(new SCDQ_V5 { deviceID = "device-merge" });
+                        for (int a = 0; a < times; a++) Assert.NotNull(c.Ask<SCDA_V5>(new SCDQ_V5 { deviceID = "device-merge" }));
                         port = c.localPort;
                     }
+                    asked += times;
                     var kept = Assert.Single(ClientManager.instance.clients.Values);
-                    for (int t = 0; t < 100 && kept.sendPackageCount < i + 1; t++) Thread.Sleep(20);
+                    for (int t = 0; t < 100 && kept.sendPackageCount < asked; t++) Thread.Sleep(20);
                 }
                 var client = Assert.Single(ClientManager.instance.clients.Values);
                 Assert.Equal(2, client.connectCount);
-                Assert.Equal(2, client.authenticationCount);
-                Assert.Equal(2, client.receivePackageCount);
-                Assert.Equal(2, client.sendPackageCount);
+                Assert.Equal(5, client.authenticationCount);
+                Assert.Equal(5, client.receivePackageCount);
+                Assert.Equal(5, client.sendPackageCount);
                 Assert.Equal(port, client.port);
                 Assert.True(client.receiveBytes > 0 && client.sendBytes > client.receiveBytes);
             });
