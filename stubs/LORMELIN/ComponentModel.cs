@@ -21,8 +21,6 @@ namespace LORMELIN.ComponentModel
         public string fullname { get; set; } = "";
         public string name { get; set; } = "";
 
-        public override string ToString() => name;
-
         static bool Contains(List<ComponentInfo> list, Type type) => list != null && list.Any(c => c != null && c.fullname == type.FullName);
 
         /// <summary>

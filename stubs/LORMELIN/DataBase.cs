@@ -10,7 +10,6 @@ using System.Linq;
 using System.Reflection;
 using LORMELIN.Algorithms;
 using LORMELIN.Extension.Base;
-using LORMELIN.Interfaces;
 
 namespace LORMELIN.DataBase
 {
@@ -36,7 +35,7 @@ namespace LORMELIN.DataBase
         public Type type { get; set; }
 
         /// <summary>
-        /// 读取时列名的匹配规则: 成员名、别名或两者之一
+        /// 列名规则: 为 Name 时用成员名, 否则有别名时用别名
         /// </summary>
         public EAliasRule rule { get; set; } = EAliasRule.NameOrAlias;
 
@@ -67,19 +66,6 @@ namespace LORMELIN.DataBase
         public string columnName => attribute.rule != EAliasRule.Name && !string.IsNullOrEmpty(attribute.name) ? attribute.name : member.Name;
 
         /// <summary>
-        /// 读取时可匹配的列名
-        /// </summary>
-        public IEnumerable<string> readNames
-        {
-            get
-            {
-                var hasAlias = !string.IsNullOrEmpty(attribute.name);
-                if (attribute.rule != EAliasRule.Name && hasAlias) yield return attribute.name;
-                if (attribute.rule != EAliasRule.Alias || !hasAlias) yield return member.Name;
-            }
-        }
-
-        /// <summary>
         /// 以文本存储(成员本身不是文本)
         /// </summary>
         public bool storeAsText => attribute.type == typeof(string) && memberType != typeof(string);
@@ -95,21 +81,9 @@ namespace LORMELIN.DataBase
         }
 
         /// <summary>
-        /// 列的 SQLite 类型
+        /// 列的 SQLite 类型: 整数为 INTEGER, 其余(文本、时间、以文本存储的成员)为 TEXT
         /// </summary>
-        public string sqlType
-        {
-            get
-            {
-                if (storeAsText) return "TEXT";
-                var t = Nullable.GetUnderlyingType(memberType) ?? memberType;
-                if (t.IsEnum || t == typeof(bool) || t == typeof(byte) || t == typeof(sbyte) || t == typeof(short) || t == typeof(ushort)
-                    || t == typeof(int) || t == typeof(uint) || t == typeof(long) || t == typeof(ulong)) return "INTEGER";
-                if (t == typeof(float) || t == typeof(double) || t == typeof(decimal)) return "REAL";
-                if (t == typeof(byte[])) return "BLOB";
-                return "TEXT";
-            }
-        }
+        public string sqlType => memberType == typeof(int) ? "INTEGER" : "TEXT";
 
         /// <summary>
         /// 成员值转为数据库值
@@ -121,24 +95,14 @@ namespace LORMELIN.DataBase
         /// </summary>
         public object FromDbValue(object value)
         {
-            var t = Nullable.GetUnderlyingType(memberType) ?? memberType;
+            var t = memberType;
             if (storeAsText)
             {
-                var text = value.ToString();
                 var convertType = typeof(IConvertFrom<,>).MakeGenericType(typeof(string), t);
-                if (convertType.IsAssignableFrom(t))
-                {
-                    var converter = Activator.CreateInstance(t);
-                    return convertType.GetMethod(nameof(IConvertFrom<string, object>.ConvertFrom)).Invoke(converter, new object[] { text });
-                }
-                if (t.IsEnum) return Enum.Parse(t, text);
-                return Convert.ChangeType(text, t, CultureInfo.InvariantCulture);
+                return convertType.GetMethod(nameof(IConvertFrom<string, object>.ConvertFrom)).Invoke(Activator.CreateInstance(t), new object[] { value.ToString() });
             }
             if (t == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
             if (t == typeof(DateTime)) return DateTime.ParseExact(value.ToString(), BaseDB.DateTimeFormat, CultureInfo.InvariantCulture);
-            if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(value, CultureInfo.InvariantCulture));
-            if (t == typeof(bool)) return Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
-            if (t == typeof(byte[])) return value as byte[];
             return Convert.ChangeType(value, t, CultureInfo.InvariantCulture);
         }
 
@@ -191,11 +155,6 @@ namespace LORMELIN.DataBase
         protected readonly object dbLocker = new object();
 
         /// <summary>
-        /// 是否已连接
-        /// </summary>
-        public bool isConnected { get { lock (dbLocker) return connection?.State == ConnectionState.Open; } }
-
-        /// <summary>
         /// 关闭数据库
         /// </summary>
         public abstract void Close();
@@ -216,8 +175,6 @@ namespace LORMELIN.DataBase
             {
                 case null: return DBNull.Value;
                 case DateTime dt: return dt.ToString(DateTimeFormat, CultureInfo.InvariantCulture);
-                case bool b: return b ? 1L : 0L;
-                case Enum e: return Convert.ToInt64(e, CultureInfo.InvariantCulture);
                 default: return value;
             }
         }
@@ -309,14 +266,9 @@ namespace LORMELIN.DataBase
                         var item = new T();
                         foreach (var c in columns)
                         {
-                            if (!c.canWrite) continue;
-                            foreach (var n in c.readNames)
-                            {
-                                if (!ordinals.TryGetValue(n, out var ordinal)) continue;
-                                var v = reader.GetValue(ordinal);
-                                if (!(v is DBNull)) c.SetValue(item, c.FromDbValue(v));
-                                break;
-                            }
+                            if (!c.canWrite || !ordinals.TryGetValue(c.columnName, out var ordinal)) continue;
+                            var v = reader.GetValue(ordinal);
+                            if (!(v is DBNull)) c.SetValue(item, c.FromDbValue(v));
                         }
                         list.Add(item);
                     }
@@ -342,6 +294,23 @@ namespace LORMELIN.DataBase
         }
 
         /// <summary>
+        /// 执行写入语句: 有记录受影响时为 true; 数据库出错时记录错误并为 false
+        /// </summary>
+        /// <param name="action">操作名称(插入、更新、删除)</param>
+        bool Write<T>(string action, string sql, params object[] values)
+        {
+            try
+            {
+                return Execute(sql, values) > 0;
+            }
+            catch (DbException ex)
+            {
+                Log.ErrorFormat("{0}数据[{1}]失败: {2}", action, typeof(T).Name, ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// 插入一条记录; 主键重复等失败时为 false
         /// </summary>
         public bool Insert<T>(T item)
@@ -349,15 +318,7 @@ namespace LORMELIN.DataBase
             var columns = FieldColumn.Get(typeof(T));
             var names = string.Join(", ", columns.Select(c => Quote(c.columnName)));
             var ps = string.Join(", ", columns.Select((c, i) => "@p" + i));
-            try
-            {
-                return Execute($"INSERT INTO {TableName<T>()} ({names}) VALUES ({ps})", columns.Select(c => c.ToDbValue(c.GetValue(item))).ToArray()) == 1;
-            }
-            catch (DbException ex)
-            {
-                Log.ErrorFormat("插入数据[{0}]失败: {1}", typeof(T).Name, ex.Message);
-                return false;
-            }
+            return Write<T>("插入", $"INSERT INTO {TableName<T>()} ({names}) VALUES ({ps})", columns.Select(c => c.ToDbValue(c.GetValue(item))).ToArray());
         }
 
         /// <summary>
@@ -371,15 +332,7 @@ namespace LORMELIN.DataBase
             var columns = FieldColumn.Get(typeof(T)).Where(c => c != key).ToList();
             var sets = string.Join(", ", columns.Select((c, i) => $"{Quote(c.columnName)} = @p{i}"));
             var values = columns.Select(c => c.ToDbValue(c.GetValue(item))).Concat(new[] { key.ToDbValue(key.GetValue(item)) }).ToArray();
-            try
-            {
-                return Execute($"UPDATE {TableName<T>()} SET {sets} WHERE {Quote(key.columnName)} = @p{columns.Count}", values) > 0;
-            }
-            catch (DbException ex)
-            {
-                Log.ErrorFormat("更新数据[{0}]失败: {1}", typeof(T).Name, ex.Message);
-                return false;
-            }
+            return Write<T>("更新", $"UPDATE {TableName<T>()} SET {sets} WHERE {Quote(key.columnName)} = @p{columns.Count}", values);
         }
 
         /// <summary>
@@ -390,15 +343,7 @@ namespace LORMELIN.DataBase
         public bool Delete<T>(string keyField, object value)
         {
             var where = WhereEquals<T>(keyField, value, out var dbValue);
-            try
-            {
-                return Execute($"DELETE FROM {TableName<T>()}{where}", dbValue) > 0;
-            }
-            catch (DbException ex)
-            {
-                Log.ErrorFormat("删除数据[{0}]失败: {1}", typeof(T).Name, ex.Message);
-                return false;
-            }
+            return Write<T>("删除", $"DELETE FROM {TableName<T>()}{where}", dbValue);
         }
     }
 }
@@ -408,7 +353,7 @@ namespace LORMELIN.DataBase.UserSystem
     /// <summary>
     /// 用户账户: 以用户名为键
     /// </summary>
-    public class User : IToFriendlyString
+    public class User
     {
         /// <summary>
         /// 用户名
@@ -462,7 +407,7 @@ namespace LORMELIN.DataBase.UserSystem
     /// <summary>
     /// 用户服务: 用户账户保存在数据库中
     /// </summary>
-    public abstract class UserServer<TServer, TUser> : InstanceClass<TServer>, IRun, IStartup, IStop
+    public abstract class UserServer<TServer, TUser> : InstanceClass<TServer>
         where TServer : UserServer<TServer, TUser>, new()
         where TUser : User, new()
     {
@@ -472,21 +417,15 @@ namespace LORMELIN.DataBase.UserSystem
         public abstract BaseDB db { get; protected set; }
 
         /// <summary>
-        /// 启动: 数据库已连接时为启动成功
+        /// 启动
         /// </summary>
         /// <returns></returns>
-        public virtual bool Startup() => IsRunning();
+        public abstract bool Startup();
 
         /// <summary>
         /// 停止: 关闭数据库
         /// </summary>
         public virtual void Stop() => db?.Close();
-
-        /// <summary>
-        /// 是否正在运行: 数据库已连接
-        /// </summary>
-        /// <returns></returns>
-        public bool IsRunning() => db != null && db.isConnected;
 
         /// <summary>
         /// 由用户名从数据库读取用户; 没有时为 null

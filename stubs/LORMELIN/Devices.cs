@@ -125,11 +125,6 @@ namespace LORMELIN.Microsoft.Devices
         public abstract string deviceSerialNumberKey { get; }
 
         /// <summary>
-        /// 设备序列号
-        /// </summary>
-        public string deviceSerialNumber = "";
-
-        /// <summary>
         /// 开始时间
         /// </summary>
         public DateTime startTime = DateTime.MinValue;
@@ -138,10 +133,5 @@ namespace LORMELIN.Microsoft.Devices
         /// 过期时间
         /// </summary>
         public DateTime expirationTime = DateTime.MinValue;
-
-        /// <summary>
-        /// 用户权限
-        /// </summary>
-        public TAccess userAccess;
     }
 }

@@ -1,6 +1,6 @@
 // 替代缺失的 LORMELIN.LitJson: 特性由本文件的 Newtonsoft.Json 契约解析器实现。
-// Json(false) 既不写也不读; exportName 为 JSON 名称; exportIgnore 只读不写; exportString 以字符串写值;
-// (alias, EAliasRule) 读时也接受别名。字段与属性一视同仁。
+// Json(false) 既不写也不读; exportName 为 JSON 名称; exportIgnore 只读不写; exportString 以字符串读写时间;
+// (alias, EAliasRule) 不改变读写(源码中唯一的别名就是成员名本身)。字段与属性一视同仁。
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,24 +23,17 @@ namespace LORMELIN.LitJson
         public bool export { get; } = true;
         /// <summary>导出名称</summary>
         public string exportName { get; set; }
-        /// <summary>以字符串导出值</summary>
+        /// <summary>以字符串导出时间</summary>
         public bool exportString { get; set; }
         /// <summary>不导出, 只导入</summary>
         public bool exportIgnore { get; set; }
-        /// <summary>别名</summary>
-        public string alias { get; }
-        /// <summary>别名规则</summary>
-        public EAliasRule rule { get; } = EAliasRule.Name;
 
         public JsonAttribute() { }
 
         public JsonAttribute(bool export) { this.export = export; }
 
-        public JsonAttribute(string alias, EAliasRule rule)
-        {
-            this.alias = alias;
-            this.rule = rule;
-        }
+        /// <summary>别名: 源码中的别名即成员名, 读写不变</summary>
+        public JsonAttribute(string alias, EAliasRule rule) { }
     }
 
     /// <summary>
@@ -135,32 +128,6 @@ namespace LORMELIN.LitJson
                 return members.Where(m => m.GetCustomAttribute<JsonAttribute>(true)?.export ?? true).ToList();
             }
 
-            protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
-            {
-                var properties = base.CreateProperties(type, memberSerialization);
-                foreach (var p in properties.ToList())
-                {
-                    var attr = p.AttributeProvider.GetAttributes(typeof(JsonAttribute), true).OfType<JsonAttribute>().FirstOrDefault();
-                    if (attr == null || string.IsNullOrEmpty(attr.alias)) continue;
-                    if (attr.rule == EAliasRule.Alias) p.PropertyName = attr.alias;
-                    else if (attr.rule == EAliasRule.NameOrAlias && attr.alias != p.PropertyName && properties.All(o => o.PropertyName != attr.alias))
-                    {
-                        properties.Add(new JsonProperty
-                        {
-                            PropertyName = attr.alias,
-                            UnderlyingName = p.UnderlyingName,
-                            PropertyType = p.PropertyType,
-                            DeclaringType = p.DeclaringType,
-                            ValueProvider = p.ValueProvider,
-                            Readable = false,
-                            Writable = p.Writable,
-                            Converter = p.Converter,
-                        });
-                    }
-                }
-                return properties;
-            }
-
             protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
             {
                 var p = base.CreateProperty(member, memberSerialization);
@@ -186,29 +153,24 @@ namespace LORMELIN.LitJson
         }
 
         /// <summary>
-        /// 以字符串读写值
+        /// 以字符串读写时间
         /// </summary>
         class StringValueConverter : JsonConverter
         {
             const string DateTimeFormat = "yyyy-MM-dd HH:mm:ss.fffffff";
 
-            public override bool CanConvert(Type objectType) => true;
+            public override bool CanConvert(Type objectType) => objectType == typeof(DateTime);
 
             public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
             {
-                if (value is DateTime dt) writer.WriteValue(dt.ToString(DateTimeFormat, CultureInfo.InvariantCulture));
-                else writer.WriteValue(Convert.ToString(value, CultureInfo.InvariantCulture));
+                writer.WriteValue(((DateTime)value).ToString(DateTimeFormat, CultureInfo.InvariantCulture));
             }
 
             public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
             {
                 if (reader.TokenType == JsonToken.Null) return existingValue;
                 if (reader.Value is DateTime d) return d;
-                var text = Convert.ToString(reader.Value, CultureInfo.InvariantCulture);
-                var type = Nullable.GetUnderlyingType(objectType) ?? objectType;
-                if (type == typeof(DateTime)) return DateTime.ParseExact(text, DateTimeFormat, CultureInfo.InvariantCulture);
-                if (type.IsEnum) return Enum.Parse(type, text);
-                return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                return DateTime.ParseExact((string)reader.Value, DateTimeFormat, CultureInfo.InvariantCulture);
             }
         }
     }

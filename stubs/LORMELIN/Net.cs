@@ -4,7 +4,6 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using LORMELIN.Algorithms;
-using LORMELIN.Interfaces;
 using LORMELIN.LitJson;
 using LORMELIN.Net.Tcp;
 
@@ -136,7 +135,7 @@ namespace LORMELIN.Net
     /// <summary>
     /// 服务管理器基类
     /// </summary>
-    public abstract class BaseServerManager<TManager, TServer, TClientInfo> : InstanceClass<TManager>, IRun, IStartup, IStop
+    public abstract class BaseServerManager<TManager, TServer, TClientInfo> : InstanceClass<TManager>
         where TManager : BaseServerManager<TManager, TServer, TClientInfo>, new()
         where TServer : class
     {
@@ -168,11 +167,11 @@ namespace LORMELIN.Net
         /// <summary>注册问题处理</summary>
         protected void Register<Q>(Func<Q, TManager, TClientInfo, AnswerNetPackage> handler) where Q : QuestionNetPackage => handles.Register(handler);
 
-        /// <summary>初始化: 创建服务</summary>
-        public virtual bool Init() => server != null;
+        /// <summary>初始化</summary>
+        public abstract bool Init();
 
-        /// <summary>释放: 停止服务</summary>
-        public virtual void Release() => Stop();
+        /// <summary>释放</summary>
+        public abstract void Release();
 
         /// <summary>启动</summary>
         public abstract bool Startup();

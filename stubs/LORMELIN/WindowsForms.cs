@@ -195,7 +195,7 @@ namespace LORMELIN.Windows.Forms
         }
 
         /// <summary>
-        /// 显示项列表对话框; 添加、修改与移除交给对应的回调(回调为空时直接修改列表)
+        /// 显示项列表对话框; 添加、修改与移除交给对应的回调
         /// </summary>
         /// <param name="items">项列表(为空时不能编辑)</param>
         /// <param name="func">可用的功能</param>
@@ -235,24 +235,14 @@ namespace LORMELIN.Windows.Forms
                 if (editor.ShowDialog(this) != DialogResult.OK) return;
             }
 
-            var added = onAdd != null ? onAdd(item) : AddToItems(item);
+            var added = onAdd(item);
             UpdateItems();
             if (!added) MessageBox.Show(this, "添加失败(可能已存在相同的项)！", Text, MessageBoxButtons.OK, MessageBoxIcon.Warning);
         }
 
-        bool AddToItems(T item)
-        {
-            items.Add(item);
-            return true;
-        }
-
         void RemoveSelected()
         {
-            foreach (var item in SelectedItems().ToList())
-            {
-                if (onRemove != null) onRemove(item);
-                else items.Remove(item);
-            }
+            foreach (var item in SelectedItems().ToList()) onRemove(item);
             UpdateItems();
         }
 
@@ -332,15 +322,8 @@ namespace LORMELIN.Windows.Forms
         /// <param name="isChecked">项开始时是否勾选</param>
         public DialogResult ShowDialog(IEnumerable<T> items, Func<T, bool> isChecked)
         {
-            listView.BeginUpdate();
-            listView.Items.Clear();
-            foreach (var item in items ?? Enumerable.Empty<T>())
-            {
-                var lvi = ItemColumns.NewItem(item, columns);
-                lvi.Checked = isChecked != null && isChecked(item);
-                listView.Items.Add(lvi);
-            }
-            listView.EndUpdate();
+            ItemColumns.Fill(listView, items ?? Enumerable.Empty<T>(), columns);
+            UpdateCheckedItems((lvi, item) => isChecked != null && isChecked(item));
 
             var result = ShowDialog();
             if (result == DialogResult.OK)

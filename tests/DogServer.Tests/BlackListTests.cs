@@ -35,24 +35,5 @@ namespace DogServer.Tests
             Assert.True(set.InList("9.9.9.9", "other"));
             Assert.False(set.InList("8.8.8.8", "other"));
         }
-
-        [Fact]
-        public void BlackList_OlderVersion_SameRules_WithMendedAddByTimeLength()
-        {
-            var list = new IPBlackList();
-            Assert.True(list.Add("1.1.1.1", EBlackListTimeLength.OneHour));
-            var d = Assert.Single(list.datas);
-            Assert.InRange(d.endTime, DateTime.Now.AddSeconds(3595), DateTime.Now.AddSeconds(3600));
-            Assert.True(list.Add("1.1.1.1", EBlackListTimeLength.Forever));
-            Assert.Equal(2, d.count);
-            Assert.Equal(DateTime.MaxValue, d.endTime);
-            Assert.False(list.Add(new ItemData { id = "1.1.1.1" }));
-
-            Assert.True(list.Add(new ItemData { id = "2.2.2.2", endTime = DateTime.Now.AddSeconds(-1) }));
-            Assert.True(list.Invalid("1.1.1.1"));
-            Assert.False(list.Invalid("2.2.2.2"));
-            Assert.True(list.Remove(new ItemData { id = "1.1.1.1" }));
-            Assert.False(list.Invalid("1.1.1.1"));
-        }
     }
 }

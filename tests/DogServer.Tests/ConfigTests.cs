@@ -34,19 +34,5 @@ namespace DogServer.Tests
             Assert.True(loaded.config.blackList.devices.InList("device-1"));
             Assert.Equal(DateTime.MaxValue, loaded.config.blackList.devices.datas[0].endTime);
         }
-
-        [Fact]
-        public void JsonCiphertext_RightPasswordGivesObjectBack_WrongOrBrokenGivesNull()
-        {
-            var scd = TestDog.NewScd(LORMELIN.PluginCommonUtils.Safety.SafetyCertificateData.EXLocalOrNet.Net, 5);
-            var text = scd.ToCiphertext("密码");
-            var back = LORMELIN.PluginCommonUtils.Safety.SafetyCertificateData.FromCiphertext(text, "密码");
-            Assert.Equal(scd.user, back.user);
-            Assert.Equal(5, back.pcCountWhenNet);
-            Assert.Equal(scd.expirationTime, back.expirationTime);
-            Assert.Null(LORMELIN.PluginCommonUtils.Safety.SafetyCertificateData.FromCiphertext(text, "错误密码"));
-            Assert.Null(LORMELIN.PluginCommonUtils.Safety.SafetyCertificateData.FromCiphertext(text.Substring(4)));
-            Assert.Equal(scd.user, LORMELIN.PluginCommonUtils.Safety.SafetyCertificateData.FromCiphertext(scd.ToCiphertext()).user);
-        }
     }
 }

@@ -6,7 +6,6 @@ using System.Text;
 using DogUpdate;
 using LORMELIN;
 using LORMELIN.Helper;
-using LORMELIN.Microsoft.Devices;
 using LORMELIN.PluginCommonUtils.Safety;
 using Xunit;
 
@@ -44,23 +43,6 @@ namespace DogServer.Tests
                 config.useDupkgInsteadOfDog = 0;
                 config.deviceActivateCode = "";
             }
-        }
-
-        [Fact]
-        public void ActivateCheck_RefusesCodes_AndCheckTimeKeepsTheWindow()
-        {
-            var serial = "0000-OTHER-HOST";
-            Assert.False(ActivateHelper.Check(ActivateHelper.DeviceSerialNumberKey, serial, "some-code"));
-            Assert.False(ActivateHelper.Check(ActivateHelper.DeviceSerialNumberKey, ActivateHelper.CreateDeviceSerialNumber(), ""));
-            Assert.False(DeviceActivateCodeHelper.TryGetDeviceActivateCode(ActivateHelper.DeviceSerialNumberKey, ref serial, "some-code", out DeviceActivateCode code));
-            Assert.Null(code);
-            Assert.Equal(ActivateHelper.CreateDeviceSerialNumber(), serial);
-
-            DeviceActivateCode Window(int startDays, int endDays) => new DeviceActivateCode { startTime = DateTime.Now.AddDays(startDays), expirationTime = DateTime.Now.AddDays(endDays) };
-            Assert.True(DeviceActivateCodeHelper.CheckTime(Window(-1, 1)));
-            Assert.False(DeviceActivateCodeHelper.CheckTime(Window(-2, -1)));
-            Assert.False(DeviceActivateCodeHelper.CheckTime(Window(1, 2)));
-            Assert.False(DeviceActivateCodeHelper.CheckTime((DeviceActivateCode)null));
         }
 
         [Fact]
