@@ -35,7 +35,7 @@ namespace DogServer
         /// 连接ID
         /// </summary>
         [LitJson.Json(exportName = "连接ID"), DisplayName("连接ID"), DataBase.Field(index = -2)]
-        public int connectionID { get; } = ++connectionIDAccumulator;
+        public int connectionID { get; } = System.Threading.Interlocked.Increment(ref connectionIDAccumulator);
 
         /// <summary>
         /// 加密锁
@@ -140,6 +140,7 @@ namespace DogServer
                 {
                     //不应该到这里的
                     Log.WarningFormat("添加有效客户端: {0} ,用户: [{1}] 失败！", realClient.remoteIP, userDescription);
+                    return;
                 }
             }
             else
@@ -151,7 +152,7 @@ namespace DogServer
                 beforeClient.lastTime = System.DateTime.Now;
             }
 
-            // Runs on both paths; if AddClient failed, beforeClient is still null at this point.
+            // Runs on both paths; a failed AddClient has returned above, so beforeClient is set here.
             beforeClient.OnValid();
 
             Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.ClientAuthenticationPass, beforeClient);

@@ -29,7 +29,7 @@ namespace DogServer
             {
                 var cis = value as List<ComponentInfo>;
 
-                var dialog = new SelectItemForm<ComponentInfo>();
+                using var dialog = new SelectItemForm<ComponentInfo>();
                 // One preset button per configured component version; the trailing 10 is passed
                 // straight to DrawButtons.
                 var componentVersions = InstanceClass<XDogServer>.instance.configFile.config.componentVersions;

@@ -65,7 +65,7 @@ namespace DogServer
         protected object usersLocker = new object();
         private UserInfo GetUserInfo(string name)
         {
-            if (users.ContainsKey(name)) return users[name];
+            lock (usersLocker) { if (users.ContainsKey(name)) return users[name]; }
             var userInfo = new UserInfo { name = name };
             lock (usersLocker) { try { users.Add(name, userInfo); } catch { if (users.ContainsKey(name)) userInfo = users[name]; } }
             return userInfo;
