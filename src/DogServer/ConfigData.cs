@@ -37,7 +37,7 @@ namespace DogServer
         /// <summary>
         /// 对本地的黑白名单设备，连续多少秒没有申请授权则自动关闭
         /// </summary>
-        public int autoCloseSecondsWhenLocal { get; set; } = 300;
+        public int autoCloseSecondsWhenLocal { get; set; } = XDogServer.DefaultWorkTimeLength;
 
         /// <summary>
         /// 自动清除无效连接(多少秒内未活动的连接)
@@ -47,7 +47,7 @@ namespace DogServer
         /// <summary>
         /// 监听端口
         /// </summary>
-        public int port { get; set; } = 6868;
+        public int port { get; set; } = XNetworkDefaultInfo.DefaultPort;
         /// <summary>
         /// 自动尝试监听的端口
         /// </summary>

@@ -115,7 +115,7 @@ namespace DogServer
         }
 
         /// <summary>自动清理客户端信息时间间隔</summary>
-        public int autoClearClientSeconds { get { var v = configFile.config.autoClearClientSeconds; return v >= 15 * 60 ? v : 15 * 60; } }
+        public int autoClearClientSeconds { get { var v = configFile.config.autoClearClientSeconds; return v >= User.DefaultMinLockTimeLength ? v : User.DefaultMinLockTimeLength; } }
 
         /// <summary>自动尝试启动服务次数</summary>
         public int autoTryStartServerCount { get { return configFile.config.autoTryStartServerCount; } }
@@ -124,7 +124,7 @@ namespace DogServer
         public int watchTaskSleepSeconds { get { return configFile.config.watchTaskSleepSeconds; } }
 
         /// <summary>默认端口</summary>
-        public const int DefaultPort = 6868;
+        public const int DefaultPort = XNetworkDefaultInfo.DefaultPort;
 
         /// <summary>端口</summary>
         public int port
