@@ -97,7 +97,7 @@ namespace DogServer
             {
                 // Runs in finally, so the update notice is sent even when nothing was added or an
                 // exception escapes the lock.
-                InstanceClass<MsgManager>.instance.SendMsg(EMsg.BlackListUpdate, true);
+                MsgManager.instance.SendMsg(EMsg.BlackListUpdate, true);
             }
             return true;
         }
@@ -138,7 +138,7 @@ namespace DogServer
             }
             finally
             {
-                InstanceClass<MsgManager>.instance.SendMsg(EMsg.BlackListUpdate, true);
+                MsgManager.instance.SendMsg(EMsg.BlackListUpdate, true);
             }
             return true;
         }
@@ -172,7 +172,7 @@ namespace DogServer
             {
                 // The notice is sent after the lock is released, whether or not anything was
                 // removed.
-                InstanceClass<MsgManager>.instance.SendMsg(EMsg.BlackListUpdate, true);
+                MsgManager.instance.SendMsg(EMsg.BlackListUpdate, true);
             }
         }
 

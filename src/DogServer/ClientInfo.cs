@@ -6,11 +6,9 @@ using LORMELIN.Message;
 using LORMELIN.PluginCommonUtils.Safety;
 using LORMELIN.PluginDog;
 using LORMELIN.Net.Tcp;
-using Algorithms = LORMELIN.Algorithms;
 using Interfaces = LORMELIN.Interfaces;
 using LitJson = LORMELIN.LitJson;
 using DataBase = LORMELIN.DataBase;
-using Message = LORMELIN.Message;
 
 namespace DogServer
 {
@@ -106,7 +104,7 @@ namespace DogServer
             // still has a lastTime.
             lastTime = System.DateTime.Now;
 
-            Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.NewClientConnection, this);
+            MsgManager.instance.SendMsg(EMsg.NewClientConnection, this);
         }
 
         internal bool valid = false;
@@ -118,7 +116,7 @@ namespace DogServer
         {
             // The lookup is by userName/ip/deviceID, so a reconnect from the same user, IP and
             // device finds the earlier object rather than this new connection.
-            var beforeClient = Algorithms.InstanceClass<ClientManager>.instance.GetClient(this);
+            var beforeClient = ClientManager.instance.GetClient(this);
 
             if (beforeClient == null)
             {
@@ -128,7 +126,7 @@ namespace DogServer
 
                 // AddClient refuses a key that is already taken, which can happen if another
                 // thread adds the same key between GetClient and this call.
-                if (Algorithms.InstanceClass<ClientManager>.instance.AddClient(this))
+                if (ClientManager.instance.AddClient(this))
                 {
                     //全新用户 认证通过
                     Log.InfoFormat("添加有效客户端: {0} ,用户: [{1}] 成功！", realClient.remoteIP, userDescription);
@@ -155,7 +153,7 @@ namespace DogServer
             // Runs on both paths; a failed AddClient has returned above, so beforeClient is set here.
             beforeClient.OnValid();
 
-            Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.ClientAuthenticationPass, beforeClient);
+            MsgManager.instance.SendMsg(EMsg.ClientAuthenticationPass, beforeClient);
         }
 
         /// <summary>
@@ -164,23 +162,23 @@ namespace DogServer
         public void SetClientConnectionWillClose()
         {
             // Sent before any removal, so listeners still see the client in its current state.
-            Algorithms.InstanceClass<Message.MsgManager>.instance.SendMsg(EMsg.ClientConnectionWillClose, this);
+            MsgManager.instance.SendMsg(EMsg.ClientConnectionWillClose, this);
 
             //特例情况V3(含)之前版本数据包首次认证时 设备ID 信息丢失
             if (lastSCDQ != null && !(lastSCDQ is SCDQ_V4) && string.IsNullOrEmpty(deviceID))
             {
                 Log.WarningFormat("特例情况V3(含)之前版本数据包首次认证时 设备ID 信息丢失!尝试手动移除客户端: {0} ,用户: [{1}] 后重新认证!", ip, userDescription);
-                Algorithms.InstanceClass<ClientManager>.instance.RemoveClient(this);
+                ClientManager.instance.RemoveClient(this);
 
                 valid = false;//设置为无效连接
             }
 
             //发送无效消息
-            if (!valid) Algorithms.InstanceClass<Message.MsgManager>.instance.SendMsg(EMsg.ClientInvalid, this);
+            if (!valid) MsgManager.instance.SendMsg(EMsg.ClientInvalid, this);
 
             // Looked up again because the removal above may have taken the entry out, in which
             // case there is nothing to update.
-            var client = Algorithms.InstanceClass<ClientManager>.instance.GetClient(this);
+            var client = ClientManager.instance.GetClient(this);
 
             if (client == null) return;
             // When a reconnect was merged into an older entry, the bytes and packages this
@@ -192,7 +190,7 @@ namespace DogServer
                 client.sendPackageCount += sendPackageCount;
             }
 
-            Algorithms.InstanceClass<Message.MsgManager>.instance.SendMsg(EMsg.UpdateClient, client);
+            MsgManager.instance.SendMsg(EMsg.UpdateClient, client);
         }
 
         /// <summary>

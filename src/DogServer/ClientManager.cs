@@ -125,9 +125,9 @@ namespace DogServer
         /// </summary>
         private void _SetClientInvalid(ClientInfo clientInfo)
         {
-            Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.ClientWillInvalid, clientInfo);
+            MsgManager.instance.SendMsg(EMsg.ClientWillInvalid, clientInfo);
             clientInfo.OnInvalid();
-            Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.ClientInvalid, clientInfo);
+            MsgManager.instance.SendMsg(EMsg.ClientInvalid, clientInfo);
         }
 
         /// <summary>

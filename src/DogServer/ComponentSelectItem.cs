@@ -32,7 +32,7 @@ namespace DogServer
                 using var dialog = new SelectItemForm<ComponentInfo>();
                 // One preset button per configured component version; the trailing 10 is passed
                 // straight to DrawButtons.
-                var componentVersions = InstanceClass<XDogServer>.instance.configFile.config.componentVersions;
+                var componentVersions = XDogServer.instance.configFile.config.componentVersions;
 
                 dialog.DrawButtons( componentVersions.Count, (i,b) =>
                 {
@@ -46,7 +46,7 @@ namespace DogServer
                     };
                 }, 10);
 
-                if (dialog.ShowDialog(InstanceClass<XDogServer>.instance.components, p1 =>
+                if (dialog.ShowDialog(XDogServer.instance.components, p1 =>
                 {
                     // Null or empty current value means nothing starts checked.
                     if (cis == null || cis.Count == 0)

@@ -365,7 +365,7 @@ namespace DogServer
         /// </summary>
         private void UpdateStatisticsInfo(Info info = null)
         {
-            LORMELIN.Algorithms.InstanceClass<LORMELIN.Message.MsgManager>.instance.SendMsg(EMsg.UpdateStatisticsInfo, info);
+            MsgManager.instance.SendMsg(EMsg.UpdateStatisticsInfo, info);
         }
     }
 }

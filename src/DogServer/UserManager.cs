@@ -27,7 +27,7 @@ namespace DogServer
             try
             {
                 MsgManager.instance.SendMsg(EMsg.WillUserSystemOnLine, true);
-                if (sqlite.Connect($"{Config.DefaultConfigFolder()}/{InstanceClass<XDogServer>.instance.configFile.config.userSystemDB}", () =>
+                if (sqlite.Connect($"{Config.DefaultConfigFolder()}/{XDogServer.instance.configFile.config.userSystemDB}", () =>
                 {
                     LORMELIN.Log.DebugFormat("初始化数据库: {0}", sqlite.name);
                     sqlite.CreateTable<User>();
