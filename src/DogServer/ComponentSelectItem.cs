@@ -46,7 +46,7 @@ namespace DogServer
                     };
                 }, 10);
 
-                if (dialog.ShowDialog(XDogServer.instance.components, p1 =>
+                if (dialog.ShowDialog(XDogServer.instance.components, ci =>
                 {
                     // Null or empty current value means nothing starts checked.
                     if (cis == null || cis.Count == 0)
@@ -58,7 +58,7 @@ namespace DogServer
                     // in the value; matching is by guid, not name.
                     foreach (var c in cis)
                     {
-                        if (c.componentguid == p1.componentguid)
+                        if (c.componentguid == ci.componentguid)
                         {
                             return true;
                         }
@@ -68,7 +68,7 @@ namespace DogServer
                 {
                     // Builds new ComponentInfo copies holding only guid, fullname and name, so the
                     // result is a fresh list rather than the dialog's items.
-                    return dialog.checkedList.Select(p1 => new ComponentInfo { componentguid = p1.componentguid, fullname = p1.fullname, name = p1.name }).ToList();
+                    return dialog.checkedList.Select(ci => new ComponentInfo { componentguid = ci.componentguid, fullname = ci.fullname, name = ci.name }).ToList();
                 }
             }
             // Cancel or no editor service returns the original value unchanged.
