@@ -1,5 +1,6 @@
 // 替代缺失的 LORMELIN.Log: 日志写到控制台, 并通知监听者(主窗口显示日志)。
 using System;
+using LORMELIN.Extension.Base;
 
 namespace LORMELIN
 {
@@ -30,7 +31,7 @@ namespace LORMELIN
         /// </summary>
         public static void Write(ELogType logType, string text)
         {
-            var line = string.Format("[{0}][{1}] {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), logType, text);
+            var line = string.Format("[{0}][{1}] {2}", DateTime.Now.ToDefaultFormat(), logType, text);
             Console.WriteLine(line);
             onLog?.Invoke(logType, line);
         }
